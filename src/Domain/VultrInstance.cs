@@ -48,7 +48,7 @@ public sealed record VultrInstance(
     suspended || Status == VultrInstanceStatus.Suspended
       ? global::Hostpanel.Sdk.Plugins.Enums.VirtualServerPowerState.Suspended
       : Status is VultrInstanceStatus.Pending or VultrInstanceStatus.Resizing
-          || ServerStatus is VultrServerStatus.Installing or VultrServerStatus.Locked
+          || ServerStatus is VultrServerStatus.InstallingBooting or VultrServerStatus.Locked
       ? global::Hostpanel.Sdk.Plugins.Enums.VirtualServerPowerState.Installing
       : PowerStatus switch
       {

@@ -68,7 +68,7 @@ internal sealed class VultrApiClient : IVultrApi
     public async Task<VultrResult<IReadOnlyList<VultrInstance>>> FindInstancesByLabelAsync(
         string label, CancellationToken ct)
     {
-        var found = await ReadAllAsync("find instances", "instances",
+        var found = await ReadAllAsync<VultrInstancesWire, VultrInstance>("find instances", "instances",
             [Pair("label", label)], VultrWireMapper.ToInstancePage, ct);
         if (found.Failure is { } refused)
         {
@@ -106,7 +106,7 @@ internal sealed class VultrApiClient : IVultrApi
 
     public async Task<VultrResult<IReadOnlyList<VirtualServerLocation>>> ListLocationsAsync(CancellationToken ct)
     {
-        var regions = await ReadAllAsync("list regions", "regions",
+        var regions = await ReadAllAsync<VultrRegionsWire, VirtualServerLocation>("list regions", "regions",
             Array.Empty<KeyValuePair<string, string>>(), VultrWireMapper.ToLocationPage, ct);
         if (regions.Failure is { } refused)
         {
@@ -115,8 +115,8 @@ internal sealed class VultrApiClient : IVultrApi
 
         // All plans are read once and reused for every region. A failure in either list fails the
         // whole call.
-        var plans = await ReadAllAsync("list plans", "plans", Array.Empty<KeyValuePair<string, string>>(),
-            VultrWireMapper.ToPlanWirePage, ct);
+        var plans = await ReadAllAsync<VultrPlansWire, VultrPlanWire>("list plans", "plans",
+            Array.Empty<KeyValuePair<string, string>>(), VultrWireMapper.ToPlanWirePage, ct);
         if (plans.Failure is { } failed)
         {
             return VultrResult<IReadOnlyList<VirtualServerLocation>>.Fail(failed);
@@ -147,7 +147,7 @@ internal sealed class VultrApiClient : IVultrApi
 
     public async Task<VultrResult<IReadOnlyList<VirtualServerImage>>> ListImagesAsync(CancellationToken ct)
     {
-        var found = await ReadAllAsync("list operating systems", "os",
+        var found = await ReadAllAsync<VultrSystemsWire, VirtualServerImage>("list operating systems", "os",
             Array.Empty<KeyValuePair<string, string>>(), VultrWireMapper.ToImagePage, ct);
 
         return found.Failure is { } refused
@@ -283,7 +283,7 @@ internal sealed class VultrApiClient : IVultrApi
 
     public async Task<VultrResult<IReadOnlyList<VultrSnapshot>>> ListSnapshotsAsync(CancellationToken ct)
     {
-        return await ReadAllAsync("list snapshots", "snapshots",
+        return await ReadAllAsync<VultrSnapshotsWire, VultrSnapshot>("list snapshots", "snapshots",
             Array.Empty<KeyValuePair<string, string>>(), VultrWireMapper.ToSnapshotPage, ct);
     }
 

@@ -17,6 +17,8 @@ internal sealed record VultrCall(HttpMethod Method, string Operation, string Pat
     public static VultrCall Get(string operation, string path, IReadOnlyList<KeyValuePair<string, string>> query) =>
         new(HttpMethod.Get, operation, path, query, null);
 
+    public static VultrCall Get(string operation, string path) => Get(operation, path, []);
+
     public static VultrCall Post(string operation, string path) =>
         new(HttpMethod.Post, operation, path, [], null);
 
