@@ -19,6 +19,12 @@ public sealed record ValueResult<T, TReason>(PanelOutcome Outcome, T? Value, TRe
     where T : class
     where TReason : struct, Enum
 {
+    private bool PrintMembers(System.Text.StringBuilder builder)
+    {
+        builder.Append($"Outcome = {Outcome}, Value = {Printed.Of(Value)}, Reason = {Reason}");
+        return true;
+    }
+
     public static ValueResult<T, TReason> Done(T value) => new(PanelOutcome.Done, value, null);
 
     public static ValueResult<T, TReason> AlreadyDone(T value) => new(PanelOutcome.AlreadyDone, value, null);
@@ -42,9 +48,23 @@ public sealed record PanelConnectionTestResult(bool IsConnected, PanelConnection
 public sealed record PanelAccountListResult(PanelOutcome Outcome, IReadOnlyList<PanelAccount> Accounts,
     string? NextCursor, PanelRefusalReason? Reason)
 {
+    private bool PrintMembers(System.Text.StringBuilder builder)
+    {
+        builder.Append($"Outcome = {Outcome}, Accounts = {Printed.Of(Accounts)}, NextCursor = {NextCursor}, Reason = {Reason}");
+        return true;
+    }
+
     public static PanelAccountListResult Page(IReadOnlyList<PanelAccount> accounts, string? nextCursor) =>
         new(PanelOutcome.Done, accounts, nextCursor, null);
 
     public static PanelAccountListResult Refused(PanelRefusalReason reason) =>
         new(PanelOutcome.Refused, [], null, reason);
+}
+
+/// <summary>A value as a record prints it, with the items of a list shown.</summary>
+internal static class Printed
+{
+    public static string Of(object? value) => value is System.Collections.IEnumerable items and not string
+        ? "[" + string.Join(", ", items.Cast<object>()) + "]"
+        : value?.ToString() ?? "";
 }

@@ -11,7 +11,15 @@ public sealed record VirtualServerPlan(string Name, int? VcpuCount, long? Memory
 public sealed record VirtualServerImage(string Id, string Name);
 
 public sealed record VirtualServerLocation(string Id, string Name, string? Country, string City,
-    IReadOnlyList<string>? AvailablePlans);
+    IReadOnlyList<string>? AvailablePlans)
+{
+    private bool PrintMembers(System.Text.StringBuilder builder)
+    {
+        builder.Append($"Id = {Id}, Name = {Name}, Country = {Country}, City = {City}, ")
+            .Append($"AvailablePlans = {Printed.Of(AvailablePlans)}");
+        return true;
+    }
+}
 
 public sealed record VirtualServerInstance(string Reference, string? Ipv4Address, string? Ipv6Address,
     string? RootPassword)
