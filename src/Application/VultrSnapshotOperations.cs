@@ -97,10 +97,9 @@ internal sealed class VultrSnapshotOperations
         }
 
         var instance = loaded.Value;
-        var owned = await FindOwnAsync(api, instance.Id, context.RestorePointId, ct);
-        if (owned.Failure is not null)
+        if ((await FindOwnAsync(api, instance.Id, context.RestorePointId, ct)).Failure is { } notOwn)
         {
-            return VultrInstanceAccess.ActionFor(owned, PanelActionResult.Done());
+            return VultrInstanceAccess.ActionFor(notOwn);
         }
 
         if (await _marks.IsSetAsync(instance.Id, VultrMark.Suspended, ct))
@@ -142,10 +141,9 @@ internal sealed class VultrSnapshotOperations
             return VultrInstanceAccess.ActionFor(failure);
         }
 
-        var owned = await FindOwnAsync(api, loaded.Value.Id, context.RestorePointId, ct);
-        if (owned.Failure is not null)
+        if ((await FindOwnAsync(api, loaded.Value.Id, context.RestorePointId, ct)).Failure is { } notOwn)
         {
-            return VultrInstanceAccess.ActionFor(owned, PanelActionResult.Done());
+            return VultrInstanceAccess.ActionFor(notOwn);
         }
 
         var deleted = await api.DeleteSnapshotAsync(context.RestorePointId, ct);
