@@ -10,14 +10,7 @@ namespace Hostpanel.Sdk.Plugins.Provisioning;
 public sealed record PanelService(int ServiceId, string? ProvisioningRef);
 
 /// <summary>The server a product is provisioned on, as the panel's administrator set it up.</summary>
-public sealed record PanelServerConnection(string Hostname, int? Port, bool UseSsl, string ApiToken)
-{
-    private bool PrintMembers(System.Text.StringBuilder builder)
-    {
-        builder.Append($"Hostname = {Hostname}, Port = {Port}, UseSsl = {UseSsl}, ApiToken = ***");
-        return true;
-    }
-}
+public sealed record PanelServerConnection(string Hostname, int? Port, bool UseSsl, string ApiToken);
 
 /// <summary>One account on the server, as the panel imports it.</summary>
 public sealed record PanelAccount(string ProvisioningRef, string Name, PanelAccountStatus Status, string Package,
