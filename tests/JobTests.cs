@@ -211,9 +211,10 @@ public sealed class JobTests
     {
         var result = await _panel.Provider.RestoreSnapshotAsync(
             new(_panel.Server, _panel.Web1Service.Service, OwnSnapshot), _ct);
-        await _panel.Provider.GetServerUsageAsync(_panel.Web1Service, _ct);
+        var usage = await _panel.Provider.GetServerUsageAsync(_panel.Web1Service, _ct);
 
         Assert.Equal(PanelOutcome.Done, result.Outcome);
+        Assert.Equal(VirtualServerPowerState.Installing, usage.Value!.PowerState);
         Assert.Equal((1743, "ok"), (_panel.Instance().OsId, _panel.Instance().ServerStatus));
     }
 
