@@ -317,7 +317,7 @@ internal sealed class VultrApiClient : IVultrApi
     private static List<KeyValuePair<string, string>> PageQuery(string? cursor)
     {
         // Every page asks for 100 items, and each page of a list read costs one request.
-        var query = new List<KeyValuePair<string, string>> { Pair("per_page", 100.ToString(CultureInfo.InvariantCulture)) };
+        var query = new List<KeyValuePair<string, string>> { Pair("per_page", VultrPaging.PageSize.ToString(CultureInfo.InvariantCulture)) };
 
         // A null cursor asks for the first page.
         if (cursor is not null)
@@ -385,7 +385,7 @@ internal sealed class VultrApiClient : IVultrApi
             // Two things end the walk with an exception rather than a partial list: the provider
             // hands back the cursor it was just given, or 200 pages have been read. At 100 items a
             // page, that is at most 20,000 items.
-            if (page.NextCursor == cursor || guard >= 200)
+            if (page.NextCursor == cursor || guard >= VultrPaging.MaxPages)
             {
                 throw new VultrApiException(VultrApiFailureKind.Unexpected, operation, "the list does not end");
             }

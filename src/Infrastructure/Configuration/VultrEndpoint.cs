@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http.Headers;
 using Hostpanel.Sdk.Plugins.Provisioning;
+using Renrelia.Hostpanel.Plugins.Vultr.Domain;
 
 namespace Renrelia.Hostpanel.Plugins.Vultr.Infrastructure.Configuration;
 
@@ -14,7 +15,7 @@ public sealed class VultrEndpoint
     private static readonly Uri ApiAddress = new UriBuilder(
         Uri.UriSchemeHttps,
         "api.vultr.com",
-        443).Uri;
+        VultrConnectionDefaults.Port).Uri;
     private const string BearerScheme = "Bearer";
     private const string ArgumentSeparator = "&";
     private const string ValueSeparator = "=";
@@ -77,7 +78,7 @@ public sealed class VultrEndpoint
         }
 
         // A missing port counts as the default HTTPS port.
-        return !server.Port.HasValue || server.Port == 443;
+        return !server.Port.HasValue || server.Port == VultrConnectionDefaults.Port;
     }
 
     private static bool IsUnsafeInHeader(char character) => char.IsWhiteSpace(character) || char.IsControl(character);
