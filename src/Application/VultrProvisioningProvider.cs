@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Renrelia.Hostpanel.Plugins.Vultr.Application.Interfaces;
+using Renrelia.Hostpanel.Plugins.Vultr.Domain;
 using Renrelia.Hostpanel.Plugins.Vultr.Infrastructure;
 using Renrelia.Hostpanel.Plugins.Vultr.Infrastructure.Configuration;
 using Renrelia.Hostpanel.Plugins.Vultr.Infrastructure.Storage;
@@ -209,7 +210,7 @@ public sealed class VultrProvisioningProvider : ProvisioningProviderBase,
     /// <summary>
     /// The value is trimmed when present. A null result goes on as null to region-dependent calls.
     /// </summary>
-    private string? ConfiguredRegion() => GetConfig("region")?.Trim();
+    private string? ConfiguredRegion() => GetConfig(VultrConfigKeys.Region)?.Trim();
 
     /// <summary>
     /// This is the single gate for every operation. When the server connection yields no endpoint,

@@ -40,7 +40,7 @@ internal sealed class VultrApiClient : IVultrApi
 
     public async Task<VultrResult<VultrInstance>> GetInstanceAsync(Guid id, CancellationToken ct)
     {
-        var call = VultrCall.Get("get instance", VultrPaths.Instance(id));
+        var call = VultrCall.Get(VultrOperations.GetInstance, VultrPaths.Instance(id));
 
         var content = await _sender.SendAsync<VultrInstanceEnvelopeWire>(call, ct);
         if (content.Failure is { } refused)
@@ -54,7 +54,7 @@ internal sealed class VultrApiClient : IVultrApi
 
     public async Task<VultrResult<VultrBandwidth>> GetBandwidthAsync(Guid id, CancellationToken ct)
     {
-        var call = VultrCall.Get("get bandwidth", VultrPaths.InstanceAction(id, "bandwidth"));
+        var call = VultrCall.Get(VultrOperations.GetBandwidth, VultrPaths.InstanceAction(id, VultrPaths.Bandwidth));
 
         var content = await _sender.SendAsync<VultrBandwidthWire>(call, ct);
         if (content.Failure is { } refused)
@@ -68,8 +68,8 @@ internal sealed class VultrApiClient : IVultrApi
     public async Task<VultrResult<IReadOnlyList<VultrInstance>>> FindInstancesByLabelAsync(
         string label, CancellationToken ct)
     {
-        var found = await ReadAllAsync<VultrInstancesWire, VultrInstance>("find instances", "instances",
-            [Pair("label", label)], VultrWireMapper.ToInstancePage, ct);
+        var found = await ReadAllAsync<VultrInstancesWire, VultrInstance>(VultrOperations.FindInstances, VultrPaths.Instances,
+            [Pair(VultrQuery.Label, label)], VultrWireMapper.ToInstancePage, ct);
         if (found.Failure is { } refused)
         {
             return VultrResult<IReadOnlyList<VultrInstance>>.Fail(refused);
@@ -85,7 +85,7 @@ internal sealed class VultrApiClient : IVultrApi
     {
         // Only one page is read here. The caller passes the page's next cursor back in to
         // continue, or null to start over.
-        var call = VultrCall.Get("list instances", "instances", PageQuery(cursor));
+        var call = VultrCall.Get(VultrOperations.ListInstances, VultrPaths.Instances, PageQuery(cursor));
 
         var content = await _sender.SendAsync<VultrInstancesWire>(call, ct);
         return content.Failure is { } refused
@@ -95,7 +95,7 @@ internal sealed class VultrApiClient : IVultrApi
 
     public async Task<VultrResult<IReadOnlyList<VirtualServerPlan>>> ListPlansAsync(string region, CancellationToken ct)
     {
-        var plans = await ReadAllAsync("list plans", "plans", Array.Empty<KeyValuePair<string, string>>(),
+        var plans = await ReadAllAsync(VultrOperations.ListPlans, VultrPaths.Plans, Array.Empty<KeyValuePair<string, string>>(),
             (VultrPlansWire wire) => VultrWireMapper.ToPlanPage(wire, region), ct);
 
         return plans.Failure is { } refused
@@ -106,7 +106,7 @@ internal sealed class VultrApiClient : IVultrApi
 
     public async Task<VultrResult<IReadOnlyList<VirtualServerLocation>>> ListLocationsAsync(CancellationToken ct)
     {
-        var regions = await ReadAllAsync<VultrRegionsWire, VirtualServerLocation>("list regions", "regions",
+        var regions = await ReadAllAsync<VultrRegionsWire, VirtualServerLocation>(VultrOperations.ListRegions, VultrPaths.Regions,
             Array.Empty<KeyValuePair<string, string>>(), VultrWireMapper.ToLocationPage, ct);
         if (regions.Failure is { } refused)
         {
@@ -115,7 +115,7 @@ internal sealed class VultrApiClient : IVultrApi
 
         // All plans are read once and reused for every region. A failure in either list fails the
         // whole call.
-        var plans = await ReadAllAsync<VultrPlansWire, VultrPlanWire>("list plans", "plans",
+        var plans = await ReadAllAsync<VultrPlansWire, VultrPlanWire>(VultrOperations.ListPlans, VultrPaths.Plans,
             Array.Empty<KeyValuePair<string, string>>(), VultrWireMapper.ToPlanWirePage, ct);
         if (plans.Failure is { } failed)
         {
@@ -147,7 +147,7 @@ internal sealed class VultrApiClient : IVultrApi
 
     public async Task<VultrResult<IReadOnlyList<VirtualServerImage>>> ListImagesAsync(CancellationToken ct)
     {
-        var found = await ReadAllAsync<VultrSystemsWire, VirtualServerImage>("list operating systems", "os",
+        var found = await ReadAllAsync<VultrSystemsWire, VirtualServerImage>(VultrOperations.ListSystems, VultrPaths.OperatingSystems,
             Array.Empty<KeyValuePair<string, string>>(), VultrWireMapper.ToImagePage, ct);
 
         return found.Failure is { } refused
@@ -181,11 +181,11 @@ internal sealed class VultrApiClient : IVultrApi
             instance.Label,
             instance.OsId,
             [VultrTags.ForService(instance.ServiceId)],
-            instance.Options.Backups ? "enabled" : "disabled",
+            instance.Options.Backups ? VultrProductOptions.BackupsEnabled : VultrProductOptions.BackupsDisabled,
             instance.Options.Ipv6,
             userData);
 
-        var call = VultrCall.Post("create instance", "instances", body);
+        var call = VultrCall.Post(VultrOperations.CreateInstance, VultrPaths.Instances, body);
 
         // The answer comes back as soon as the provider has the request, while the machine is
         // still being created. The service must not be told it exists until the machine is
@@ -198,31 +198,31 @@ internal sealed class VultrApiClient : IVultrApi
 
         var created = VultrWireMapper.ToInstance(reply.Value!.Instance);
         // The new instance is polled by its id until it is ready, within CreateWait.
-        var ready = await _waiter.WaitForAsync(created.Id, "create instance",
+        var ready = await _waiter.WaitForAsync(created.Id, VultrOperations.CreateInstance,
             current => current.IsReady, VultrPolling.CreateWait, ct);
 
         return VultrResult<VultrCreatedInstance>.Accept(new VultrCreatedInstance(
-            ready.Require("create instance"),
+            ready.Require(VultrOperations.CreateInstance),
             VultrWireMapper.ToPassword(reply.Value!.Instance)));
     }
 
     public async Task<VultrResult> StartAsync(Guid id, CancellationToken ct)
     {
-        var call = VultrCall.Post("start", VultrPaths.InstanceAction(id, "start"));
+        var call = VultrCall.Post(VultrOperations.Start, VultrPaths.InstanceAction(id, VultrPaths.Start));
 
         return await RunAsync(call, id, instance => instance.PowerStatus == VultrPowerStatus.Running, ct);
     }
 
     public async Task<VultrResult> HaltAsync(Guid id, CancellationToken ct)
     {
-        var call = VultrCall.Post("halt", VultrPaths.InstanceAction(id, "halt"));
+        var call = VultrCall.Post(VultrOperations.Halt, VultrPaths.InstanceAction(id, VultrPaths.Halt));
 
         return await RunAsync(call, id, instance => instance.PowerStatus == VultrPowerStatus.Stopped, ct);
     }
 
     public Task<VultrResult> RebootAsync(Guid id, CancellationToken ct)
     {
-        var call = VultrCall.Post("reboot", VultrPaths.InstanceAction(id, "reboot"));
+        var call = VultrCall.Post(VultrOperations.Reboot, VultrPaths.InstanceAction(id, VultrPaths.Reboot));
 
         // Reboot returns as soon as the provider accepts it. Unlike start and halt, it does not
         // wait for a power state.
@@ -231,7 +231,7 @@ internal sealed class VultrApiClient : IVultrApi
 
     public async Task<VultrResult> DeleteInstanceAsync(Guid id, CancellationToken ct)
     {
-        var call = VultrCall.Delete("delete instance", VultrPaths.Instance(id));
+        var call = VultrCall.Delete(VultrOperations.DeleteInstance, VultrPaths.Instance(id));
 
         var sent = await _sender.SendAsync(call, ct);
         // A refused delete is returned as is, with no wait.
@@ -240,7 +240,7 @@ internal sealed class VultrApiClient : IVultrApi
             return sent;
         }
 
-        var gone = await _waiter.WaitUntilGoneAsync(id, "delete instance", VultrPolling.ChangeWait, ct);
+        var gone = await _waiter.WaitUntilGoneAsync(id, VultrOperations.DeleteInstance, VultrPolling.ChangeWait, ct);
         // The provider accepted the delete, yet the result is Unfinished if the instance is still
         // found when ChangeWait runs out.
         return gone ? sent : VultrResult.Fail(VultrFailure.Unfinished);
@@ -250,7 +250,7 @@ internal sealed class VultrApiClient : IVultrApi
     {
         var body = new VultrPlanChangeWire(planId);
 
-        var call = VultrCall.Patch("change plan", VultrPaths.Instance(id), body);
+        var call = VultrCall.Patch(VultrOperations.ChangePlan, VultrPaths.Instance(id), body);
 
         // A matching plan is not enough. The machine must also be settled before the change counts
         // as done.
@@ -260,7 +260,7 @@ internal sealed class VultrApiClient : IVultrApi
 
     public Task<VultrResult<VultrRootPassword>> ReinstallAsync(Guid id, CancellationToken ct)
     {
-        var call = VultrCall.Post("reinstall", VultrPaths.InstanceAction(id, "reinstall"));
+        var call = VultrCall.Post(VultrOperations.Reinstall, VultrPaths.InstanceAction(id, VultrPaths.Reinstall));
 
         // The machine is ready before the reinstall starts, so the ready test alone would pass at
         // once. Leaving the ready state first marks that the reinstall has begun.
@@ -272,7 +272,7 @@ internal sealed class VultrApiClient : IVultrApi
     {
         var body = new VultrSystemChangeWire(osId);
 
-        var call = VultrCall.Patch("change system", VultrPaths.Instance(id), body);
+        var call = VultrCall.Patch(VultrOperations.ChangeSystem, VultrPaths.Instance(id), body);
 
         // The change counts as begun once the machine shows the new system or has left the ready
         // state. This stops the old system, still ready, from passing as the end state before the
@@ -283,7 +283,7 @@ internal sealed class VultrApiClient : IVultrApi
 
     public async Task<VultrResult<IReadOnlyList<VultrSnapshot>>> ListSnapshotsAsync(CancellationToken ct)
     {
-        return await ReadAllAsync<VultrSnapshotsWire, VultrSnapshot>("list snapshots", "snapshots",
+        return await ReadAllAsync<VultrSnapshotsWire, VultrSnapshot>(VultrOperations.ListSnapshots, VultrPaths.Snapshots,
             Array.Empty<KeyValuePair<string, string>>(), VultrWireMapper.ToSnapshotPage, ct);
     }
 
@@ -293,19 +293,19 @@ internal sealed class VultrApiClient : IVultrApi
 
         // Snapshot calls return once the provider accepts them, without waiting for the snapshot
         // to finish.
-        return _sender.SendAsync(VultrCall.Post("create snapshot", "snapshots", body), ct);
+        return _sender.SendAsync(VultrCall.Post(VultrOperations.CreateSnapshot, VultrPaths.Snapshots, body), ct);
     }
 
     public Task<VultrResult> DeleteSnapshotAsync(string snapshotId, CancellationToken ct)
     {
-        var call = VultrCall.Delete("delete snapshot", VultrPaths.Snapshot(snapshotId));
+        var call = VultrCall.Delete(VultrOperations.DeleteSnapshot, VultrPaths.Snapshot(snapshotId));
 
         return _sender.SendAsync(call, ct);
     }
 
     public Task<VultrResult> RestoreSnapshotAsync(Guid id, string snapshotId, CancellationToken ct)
     {
-        var call = VultrCall.Post("restore snapshot", VultrPaths.InstanceAction(id, "restore"),
+        var call = VultrCall.Post(VultrOperations.RestoreSnapshot, VultrPaths.InstanceAction(id, VultrPaths.Restore),
             new VultrRestoreWire(snapshotId));
 
         return _sender.SendAsync(call, ct);
@@ -317,12 +317,12 @@ internal sealed class VultrApiClient : IVultrApi
     private static List<KeyValuePair<string, string>> PageQuery(string? cursor)
     {
         // Every page asks for 100 items, and each page of a list read costs one request.
-        var query = new List<KeyValuePair<string, string>> { Pair("per_page", VultrPaging.PageSize.ToString(CultureInfo.InvariantCulture)) };
+        var query = new List<KeyValuePair<string, string>> { Pair(VultrQuery.PerPage, VultrPaging.PageSize.ToString(CultureInfo.InvariantCulture)) };
 
         // A null cursor asks for the first page.
         if (cursor is not null)
         {
-            query.Add(Pair("cursor", cursor));
+            query.Add(Pair(VultrQuery.Cursor, cursor));
         }
 
         return query;

@@ -14,7 +14,7 @@ public sealed class VultrEndpoint
 {
     private static readonly Uri ApiAddress = new UriBuilder(
         Uri.UriSchemeHttps,
-        "api.vultr.com",
+        VultrConnectionDefaults.Host,
         VultrConnectionDefaults.Port).Uri;
     private const string BearerScheme = "Bearer";
     private const string ArgumentSeparator = "&";
@@ -55,7 +55,7 @@ public sealed class VultrEndpoint
             query.Select(pair => Uri.EscapeDataString(pair.Key) + ValueSeparator + Uri.EscapeDataString(pair.Value)));
         var builder = new UriBuilder(BaseAddress)
         {
-            Path = "/v2/" + path,
+            Path = $"/{VultrPaths.Version}/{path}",
             Query = queryText
         };
         return builder.Uri;
@@ -71,7 +71,7 @@ public sealed class VultrEndpoint
     private static bool IsApiServer(PanelServerConnection server)
     {
         if (!string.Equals(server.Hostname,
-                "api.vultr.com",
+                VultrConnectionDefaults.Host,
                 StringComparison.OrdinalIgnoreCase))
         {
             return false;

@@ -22,7 +22,7 @@ internal sealed class VultrMarkStore : IVultrMarks
         var key = VultrMarkKeys.For(id, mark);
         if (present)
         {
-            await _store.SetAsync(key, "1", ct);
+            await _store.SetAsync(key, VultrMarkKeys.SetValue, ct);
             return;
         }
 
