@@ -103,8 +103,8 @@ internal sealed class VultrPowerOperations
         // One-shot: an already-stopped instance is left alone.
         if (instance.PowerStatus == VultrPowerStatus.Running)
         {
-            var halt = (await api.HaltAsync(instance.Id, ct)).Failure;
-            if (halt is { } haltFailure) return VultrInstanceAccess.ActionFor(haltFailure);
+            if ((await api.HaltAsync(instance.Id, ct)).Failure is { } haltFailure)
+                return VultrInstanceAccess.ActionFor(haltFailure);
             changed = true;
         }
         if (changed)

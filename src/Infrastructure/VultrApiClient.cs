@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Net.Http;
-using System.Runtime.InteropServices;
 using Renrelia.Hostpanel.Plugins.Vultr.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.Vultr.Domain;
 using Renrelia.Hostpanel.Plugins.Vultr.Domain.Enums;

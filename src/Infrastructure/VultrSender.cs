@@ -38,8 +38,7 @@ internal sealed class VultrSender(
     {
         // The body of a success is read within the limits and then dropped; only a refusal is
         // passed on.
-        var failure = (await ExchangeAsync(call, ct)).Failure;
-        return failure is { } stop ? VultrResult.Fail(stop) : VultrResult.Accept();
+        return (await ExchangeAsync(call, ct)).Failure is { } stop ? VultrResult.Fail(stop) : VultrResult.Accept();
     }
 
     public async Task<VultrResult<TWire>> SendAsync<TWire>(VultrCall call, CancellationToken ct)
